@@ -1,0 +1,23 @@
+using HarmonyLib;
+using System.Reflection;
+using UltrakillLayerConfigurator.Data.Layers;
+
+namespace UltrakillLayerConfigurator.Patches;
+
+[HarmonyPatch]
+public class BillionRankStuffPatch
+{
+    static MethodBase TargetMethod()
+    {
+        var type = AccessTools.TypeByName("BillionNemesis.RankStuff");
+        if (type == null) return null; // fail-safe so Harmony won't crash
+
+        return AccessTools.Method(type, "UpdateRanksAndColors");
+    }
+
+    // Disable original colors
+    static bool Prefix()
+    {
+        return false;
+    }
+}

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -343,6 +344,13 @@ public class CustomMainMenuManager : MonoBehaviour
                                         }
                                         if (!string.IsNullOrWhiteSpace(mission.UnlockedThumbnailPath))
                                         {
+                                            string thumbnailPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), mission.UnlockedThumbnailPath);
+                                            if (File.Exists(thumbnailPath))
+                                            {
+                                                Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                                                texture.LoadImage(File.ReadAllBytes(thumbnailPath));
+                                                level.transform.Find("Image").GetComponent<Image>().sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f));
+                                            }
                                         }
                                         else
                                         {
@@ -568,6 +576,7 @@ public class CustomMainMenuManager : MonoBehaviour
             scrollbarOffsetMin = new Vector2(220f, 0f),
         });
         rect.normalizedPosition = new Vector2(0, 1);
+        RedoLayers();
         sw.Stop();
         LayerPlugin.Log.Log($"Loaded Chapters in {sw.ElapsedMilliseconds} ms");
     }

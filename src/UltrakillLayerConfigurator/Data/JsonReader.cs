@@ -8,7 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UltrakillLayerConfigurator.Data.Layers;
-using static LayerPlugin;
+using static UltrakillLayerConfigurator.LayerPlugin;
 
 namespace UltrakillLayerConfigurator.Data;
 
@@ -76,8 +76,8 @@ public static class JsonReader
             {
                 foreach (var entry in ChapterCategories[category])
                 {
-                    List<Button> chaptersToSort = new List<Button>(buttons);
-                    foreach (var button in buttons)
+                    List<Button> chaptersToSort = new List<Button>(chapters);
+                    foreach (var button in chaptersToSort)
                     {
                         string? name = button.transform.GetChild(0).GetComponent<TMPro.TextMeshProUGUI>().text.ToLower();
                         if (name == entry.ToLower())
@@ -400,7 +400,7 @@ public static class JsonReader
         }
         else return;
         bool first = false;
-        if (mod == "net.modauthor.ultrakill.LayerConfigurator")
+        if (mod == ModPath)
         {
             FirstPaths ??= new();
             FirstPaths.Add(key, path);

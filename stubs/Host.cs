@@ -1,6 +1,6 @@
 // Stand-in for BepInEx's start-up and for ULTRAKILL's main menu: loads the plug-ins, builds the main menu with the
 // object names the game has, runs frames, does what a player does and prints what the player would see.
-// Usage: Stubs <save file> <plugins folder>... [--ignore-unreleased] [--difficulty N] [--late-chapter NAME]
+// Usage: Stubs <save file> <plugins folder>... [--ignore-unreleased] [--difficulty N]... [--late-chapter NAME] [--register NAME]
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,6 +25,14 @@ public static class Host
         SaveData.Load(args[0]);
         foreach (string folder in args.Skip(1).TakeWhile(a => !a.StartsWith("--")))
             Chainloader.Start(folder);
+        // another mod registering its data/<name>.<tag>.json files, as it would in its Awake
+        if (args.Contains("--register"))
+        {
+            Type reader = Chainloader.PluginInfos["net.modder.ultrakill.LayerConfigurator"].Instance.GetType().Assembly.GetType("UltrakillLayerConfigurator.Data.JsonReader");
+            foreach (string method in new[] { "RegisterDifficultyPath", "RegisterChapterPath", "RegisterLayerPath" })
+                reader.GetMethod(method).Invoke(null, new object[] { Option(args, "--register") });
+            reader.GetMethod("RegisterPath").Invoke(null, new object[] { "saveslots", Option(args, "--register") });
+        }
         Frames(2);
 
         BuildMainMenu();
@@ -49,24 +57,38 @@ public static class Host
         Frames(30);
         Print(difficultySelect, 0);
 
-        int difficulty = args.Contains("--difficulty") ? int.Parse(args[Array.IndexOf(args, "--difficulty") + 1]) : 2;
         if (args.Contains("--late-chapter"))
-            ChapterButton(args[Array.IndexOf(args, "--late-chapter") + 1], args[Array.IndexOf(args, "--late-chapter") + 1], chapters, null);
-        Section("Chapter select");
-        difficultySelect.GetComponentsInChildren<DifficultySelectButton>().First(d => d.difficulty == difficulty).GetComponent<Button>().onClick.Invoke();
-        Frames(30);
-        Print(chapterSelect, 0);
+            ChapterButton(Option(args, "--late-chapter"), Option(args, "--late-chapter"), chapters, null);
+        // the player scrolls down, picks each difficulty given in turn, and goes back between them
+        int[] difficulties = args.Select((a, i) => a == "--difficulty" ? int.Parse(args[i + 1]) : -1).Where(d => d >= 0).DefaultIfEmpty(2).ToArray();
+        for (int i = 0; i < difficulties.Length; i++)
+        {
+            if (i > 0)
+            {
+                chapterSelect.SetActive(false);
+                difficultySelect.SetActive(true);
+                Frames(30);
+                Section("Difficulty select");
+                Print(difficultySelect, 0);
+            }
+            if (difficultySelect.GetComponentInChildren<ScrollRect>() is ScrollRect scroll)
+                scroll.normalizedPosition = Vector2.zero;
+            difficultySelect.GetComponentsInChildren<DifficultySelectButton>().First(d => d.difficulty == difficulties[i]).GetComponent<Button>().onClick.Invoke();
+            Frames(30);
+            Section($"Chapter select (difficulty {difficulties[i]})");
+            Print(chapterSelect, 0);
+        }
 
         foreach (Button chapter in chapters.GetComponentsInChildren<Button>())
         {
             if (!chapter.interactable) continue;
             chapter.onClick.Invoke();
             Frames(20);
-            GameObject opened = canvas.transform.Cast<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.activeSelf && g.GetComponent<LevelSelectAct>());
+            Section($"Chapter {Label(chapter.gameObject)}");
             if (BillionNemesis.NemesisThorn.Instance != null)
                 Console.WriteLine($"(nemesis mode {(BillionNemesis.NemesisThorn.Instance.IsEnabled ? "on" : "off")})");
+            GameObject opened = canvas.transform.Cast<Transform>().Select(t => t.gameObject).FirstOrDefault(g => g.activeSelf && g.GetComponent<LevelSelectAct>());
             if (!opened) continue;
-            Section($"Chapter {chapter.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text}");
             Print(opened, 0);
             if (!levelSelects.Contains(opened))
                 opened.GetComponentInChildren<LevelSelectPanel>().GetComponent<Button>().onClick.Invoke();
@@ -101,6 +123,8 @@ public static class Host
         }
     }
 
+    static string Option(string[] args, string name) => args[Array.IndexOf(args, name) + 1];
+
     static void Section(string title) => Console.WriteLine($"== {title} ==");
 
     static void Print(GameObject go, int depth)
@@ -134,6 +158,8 @@ public static class Host
             return $"[SECRET MISSION {s.missionNumber}]";
         if (button != null)
             return $"[{Label(go)}]{locked}";
+        if (go.GetComponent<ScrollRect>() is ScrollRect scroll)
+            return $"(scroll {scroll.normalizedPosition})";
         if (go.GetComponent<LayerSelect>() is LayerSelect layer)
             return $"layer {layer.layerNumber} colour {go.GetComponent<Image>().color}";
         string text = go.GetComponent<TMP_Text>()?.text;

@@ -342,7 +342,7 @@ public static class JsonReader
         {
             foreach (var chapter in db.Chapters)
             {
-                chapters.Add(chapter.Name.ToLower(), chapter);
+                chapters[chapter.Name.ToLower()] = chapter;
             }
         }
         return chapters;

@@ -258,7 +258,7 @@ public static class Host
     }
 
     // A chapter button opening its level select; one with no level select stays where it is.
-    internal static MenuActSelect ChapterButton(string name, string label, GameObject parent, GameObject levelSelect)
+    static MenuActSelect ChapterButton(string name, string label, GameObject parent, GameObject levelSelect)
     {
         GameObject button = Obj(name, parent, typeof(Image), typeof(Button));
         button.GetComponent<Image>().sprite = buttonSprite;

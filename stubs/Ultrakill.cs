@@ -83,12 +83,7 @@ public static class GetMissionName
 
 public class OptionsManager : MonoBehaviour
 {
-    public static string lastLevel;
-    public void ChangeLevelAbrupt(string scene)
-    {
-        lastLevel = scene;
-        Console.WriteLine($"[Game] Loading scene: {scene}");
-    }
+    public void ChangeLevelAbrupt(string scene) => Console.WriteLine($"[Game] Loading scene: {scene}");
 }
 
 public class GearCheckEnabler : MonoBehaviour

@@ -30,9 +30,8 @@ namespace UnityEngine.EventSystems
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current { get; private set; }
-        public GameObject currentSelectedGameObject { get; private set; }
         void OnEnable() => current = this;
-        public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;
+        public void SetSelectedGameObject(GameObject selected) { }
     }
 }
 

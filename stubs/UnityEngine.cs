@@ -328,15 +328,9 @@ namespace UnityEngine
         public static void OpenURL(string url) => Console.WriteLine($"[Application] OpenURL: {url}");
     }
 
-    public static class Debug
-    {
-        public static void Log(object message) => Console.WriteLine(message);
-    }
-
-    public static class Random
-    {
-        public static float value => (float)System.Random.Shared.NextDouble();
-    }
+    // named by the plug-in's using aliases only
+    public static class Debug { }
+    public static class Random { }
 
     public class SerializeField : Attribute { }
 

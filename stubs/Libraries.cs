@@ -38,18 +38,12 @@ namespace PluginConfig.API
         public delegate void OpenPanelEventDelegate(bool openedExternally);
         public event OpenPanelEventDelegate onPannelOpenEvent;
         internal readonly List<ConfigField> fields = new();
-        internal bool open;
 
         public ConfigPanel(ConfigPanel parentPanel, string displayName, string guid, PanelFieldType fieldType = PanelFieldType.Standard)
             : base(parentPanel, displayName) { }
 
-        public void OpenPanel()
-        {
-            open = true;
-            onPannelOpenEvent?.Invoke(false);
-        }
-
-        public void ClosePanel() => open = false;
+        public void OpenPanel() => onPannelOpenEvent?.Invoke(false);
+        public void ClosePanel() { }
     }
 }
 

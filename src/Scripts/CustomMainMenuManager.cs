@@ -594,7 +594,7 @@ public class CustomMainMenuManager : MonoBehaviour
                 continue;
             }
             
-            string s = t.GetChild(0).GetComponent<TextMeshProUGUI>().text;
+            string s = t.GetComponent<ChapterTitle>()?.name ?? t.GetChild(0).GetComponent<TextMeshProUGUI>().text;
             titles[s] = t;
         }
 

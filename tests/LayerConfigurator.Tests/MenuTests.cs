@@ -36,7 +36,8 @@ public class MenuTests
             """);
     }, "--late-chapter", "CUSTOM MAPS", "--register", "mymod"));
 
-    // Two levels done: the secondary chapters stay hidden; BillionNemesis with one changed layer; no UltraStats
+    // Two levels done: the secondary chapters stay hidden; BillionNemesis with one changed layer; no UltraStats;
+    // a chapter button added after the menu was sorted
     static readonly Lazy<string> Locked = new(() => Run("2 1 P\n2 2 P\n", plugins =>
     {
         foreach (string mod in new[] { "plonk.straymode", "ultrakill.UltraSkins.bobthecorn" })
@@ -45,7 +46,7 @@ public class MenuTests
         File.WriteAllText(Path.Combine(plugins, "billy.billionnemesis", "changed_layers.txt"), "LAYER 0: PRELUDE\n");
         Directory.CreateDirectory(Path.Combine(plugins, "modes.mod"));
         File.WriteAllText(Path.Combine(plugins, "modes.mod", "chapters.json"), Categories(("MODES", "\"the cyber grind\"")));
-    }));
+    }, "--late-chapter", "MY MAPS"));
 
     [Fact]
     public void PluginStartsNotesCompanionsAndRegistersItsOwnFilesFirst()
@@ -103,7 +104,8 @@ public class MenuTests
     public void TitleWhoseChaptersAreAllHiddenDisappearsAndHandsOnSecondary()
     {
         string chapters = Joined(Section(Locked.Value, "Chapter select (difficulty 2)"));
-        Assert.Contains("[ACT III: LOCKED] (locked)\nSECONDARY\n[THE CYBER GRIND]\nOTHER\n[SANDBOX]", chapters);
+        // the title that took SECONDARY's name keeps its chapters when the late button re-sorts the menu
+        Assert.Contains("[ACT III: LOCKED] (locked)\nSECONDARY\n[THE CYBER GRIND]\nOTHER\n[SANDBOX]\n[MY MAPS]", chapters);
         Assert.DoesNotContain("MODES", chapters);
     }
 

@@ -149,7 +149,7 @@ namespace UltrakillLayerConfigurator
 
             IgnoreUnreleasedLevels = new BoolField(config.rootPanel, IgnoreUnreleasedLevelsName, "ignore_unreleased", false);
 
-            ConfigPanel configLocationButton = new ConfigPanel(config.rootPanel, ConfigLocationButtonName, "feedback_button", ConfigPanel.PanelFieldType.BigButton);
+            ConfigPanel configLocationButton = new ConfigPanel(config.rootPanel, ConfigLocationButtonName, "config_location_button", ConfigPanel.PanelFieldType.BigButton);
             configLocationButton.onPannelOpenEvent += (e) =>
             {
                 string currentDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);

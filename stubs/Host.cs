@@ -1,6 +1,6 @@
 // Stand-in for BepInEx's start-up and for ULTRAKILL's main menu: loads the plug-ins, builds the main menu with the
 // object names the game has, runs frames, does what a player does and prints what the player would see.
-// Usage: Stubs <save file> <plugins folder>... [--ignore-unreleased] [--difficulty N]... [--late-chapter NAME] [--register NAME]
+// Usage: Stubs <save file> <plugins folder>... [--ignore-unreleased] [--difficulty N]... [--late-chapter NAME] [--register NAME] [--back-to-menu]
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -97,12 +97,7 @@ public static class Host
             Frames(20);
         }
 
-        Section("Save slots");
-        GameObject options = canvas.transform.Find("OptionsMenu").gameObject;
-        options.SetActive(true);
-        options.transform.Find("Save Slots").gameObject.SetActive(true);
-        Frames(60);
-        Print(options.transform.Find("Save Slots").gameObject, 0);
+        SaveSlots();
 
         Section("Main menu");
         foreach (string name in new[] { "STRAYMODE Collapsed", "ultraskinsmenubutton(Clone)" })
@@ -112,6 +107,28 @@ public static class Host
                 Console.WriteLine($"{name}: offsetMin {rect.offsetMin} offsetMax {rect.offsetMax} pivot {rect.pivot} scale {rect.localScale}"
                     + (rect.childCount > 0 ? $" image scale {rect.GetChild(0).localScale}" : ""));
         }
+
+        // the player comes back from a level: a new main-menu scene, the plug-ins stay
+        if (args.Contains("--back-to-menu"))
+        {
+            foreach (GameObject root in Engine.roots.ToList())
+                if (root.name != "BepInEx_Manager") UnityEngine.Object.Destroy(root);
+            Frames(1);
+            BuildMainMenu();
+            canvas.SetActive(true);
+            Frames(20);
+            SaveSlots();
+        }
+    }
+
+    static void SaveSlots()
+    {
+        Section("Save slots");
+        GameObject options = canvas.transform.Find("OptionsMenu").gameObject;
+        options.SetActive(true);
+        options.transform.Find("Save Slots").gameObject.SetActive(true);
+        Frames(60);
+        Print(options.transform.Find("Save Slots").gameObject, 0);
     }
 
     static void Frames(int count)

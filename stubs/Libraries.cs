@@ -25,9 +25,14 @@ namespace PluginConfig.API
     public class ConfigField
     {
         public string displayName { get; }
-        public ConfigField(ConfigPanel parentPanel, string displayName)
+        internal readonly string guid;
+        // a field is known by its guid: a panel takes no second field with the same one
+        public ConfigField(ConfigPanel parentPanel, string displayName, string guid)
         {
             this.displayName = displayName;
+            this.guid = guid;
+            if (parentPanel != null && parentPanel.fields.Exists(f => f.guid == guid))
+                throw new ArgumentException("Duplicate field guid: " + guid);
             parentPanel?.fields.Add(this);
         }
     }
@@ -40,7 +45,7 @@ namespace PluginConfig.API
         internal readonly List<ConfigField> fields = new();
 
         public ConfigPanel(ConfigPanel parentPanel, string displayName, string guid, PanelFieldType fieldType = PanelFieldType.Standard)
-            : base(parentPanel, displayName) { }
+            : base(parentPanel, displayName, guid) { }
 
         public void OpenPanel() => onPannelOpenEvent?.Invoke(false);
         public void ClosePanel() { }
@@ -52,7 +57,7 @@ namespace PluginConfig.API.Fields
     public class BoolField : ConfigField
     {
         public bool value;
-        public BoolField(ConfigPanel parentPanel, string displayName, string guid, bool defaultValue) : base(parentPanel, displayName)
+        public BoolField(ConfigPanel parentPanel, string displayName, string guid, bool defaultValue) : base(parentPanel, displayName, guid)
             => value = defaultValue;
     }
 }

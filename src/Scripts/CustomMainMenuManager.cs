@@ -92,6 +92,7 @@ public class CustomMainMenuManager : MonoBehaviour
         saves = canvas.transform.Find("OptionsMenu").Find("Save Slots").gameObject;
         gameController = GameObject.Find("GameController");
         JsonReader.ChapterNumber = 999;
+        JsonReader.SavesNumber = 999;
     }
 
     void LateUpdate()
@@ -368,7 +369,7 @@ public class CustomMainMenuManager : MonoBehaviour
                                                 rank.offsetMax = new Vector2(30, 70);
                                             }
                                             
-                                            level.transform.Find("Image").GetComponent<Image>().sprite = PanelIconCache[level1];
+                                            level.transform.Find("Image").GetComponent<Image>().sprite = PanelIconCache.GetValueOrDefault(level1);
                                         }
                                         
                                         level.leaderboardPanel.GetComponent<LevelSelectLeaderboard>().layerLevelNumber = mission.LeaderboardLevel;

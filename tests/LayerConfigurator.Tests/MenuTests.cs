@@ -32,9 +32,10 @@ public class MenuTests
         File.WriteAllText(Path.Combine(own, "data", "mymod.chapters.json"), Categories(("MODES", "\"sandbox\"")));
         File.WriteAllText(Path.Combine(own, "data", "mymod.saveslots.json"), Categories(("MINE", "\"slot 4\"")));
         File.WriteAllText(Path.Combine(own, "data", "mymod.layers.json"), """
-            { "chapters": [ { "name": "ACT II", "name_when_disabled": "ACT II: SEALED", "required_levels": 99, "layers": [] } ] }
+            { "chapters": [ { "name": "ACT II", "name_when_disabled": "ACT II: SEALED", "required_levels": 99, "layers": [ { "name": "LAYER 5: WRATH",
+                "missions": [ { "level_number": 20, "leaderboard_level": "5-1" } ], "secret_mission": { "level_number": -1 } } ] } ] }
             """);
-    }, "--late-chapter", "CUSTOM MAPS", "--register", "mymod"));
+    }, "--late-chapter", "CUSTOM MAPS", "--register", "mymod", "--back-to-menu"));
 
     // Two levels done: the secondary chapters stay hidden; BillionNemesis with one changed layer; no UltraStats;
     // a chapter button added after the menu was sorted
@@ -117,6 +118,9 @@ public class MenuTests
         Assert.Contains("-- SLOTS --\nSLOT 1\nSLOT 2", unmatched);
         Assert.Contains("-- BACKUP --\nSLOT 5", unmatched);
         Assert.Contains("-- EXTRA --\nSLOT 3", unmatched);
+        // back from a level, the new menu's slots are sorted as the first menu's were
+        string again = Joined(Section(Unmatched.Value, "Save slots", 2));
+        Assert.Equal(unmatched[unmatched.IndexOf("-- ")..], again[again.IndexOf("-- ")..]);
     }
 
     [Fact]
@@ -130,6 +134,8 @@ public class MenuTests
             "PRIME SANCTUMS", "[P-1: SOUL SURVIVOR (REMIX)] level 100 icon P-1 thumbnail rank \"S\" leaderboard P-1",
             "[P-2: WAIT OF THE WORLD] level 100 icon P-2 thumbnail rank \"A\" leaderboard P-2", "[Game] Loading scene: Level 7-1",
         }, Lines(chapter).Where(l => !l.StartsWith("(") && !l.StartsWith("layer")));
+        // a level with no thumbnail that is none of the game's own panels
+        Assert.Contains("Loaded Layers in", Unmatched.Value);
     }
 
     [Fact]

@@ -135,6 +135,8 @@ namespace UltrakillLayerConfigurator.Data
             toAppear.Add(line1.gameObject);
             foreach (var button in buttons)
             {
+                if (button == null)
+                    continue;
                 toAppear.Add(button.gameObject);
 
                 button.gameObject.SetActive(false);

@@ -232,6 +232,7 @@ public static class JsonReader
             {
                 if (ChapterCategoriesWithButtons[category][i] == null)
                 {
+                    ChapterNumber = 999;
                     ChapterCategoriesWithButtons.Clear();
                     return;
                 }

@@ -7,6 +7,9 @@ namespace UltrakillLayerConfigurator.Patches;
 [HarmonyPatch]
 public class BillionRankStuffPatch
 {
+    // no target (another BillionNemesis version): the patch is skipped
+    static bool Prepare() => TargetMethod() != null;
+
     static MethodBase TargetMethod()
     {
         var type = AccessTools.TypeByName("BillionNemesis.RankStuff");

@@ -55,7 +55,7 @@ namespace UltrakillLayerConfigurator
             harmony.CreateClassProcessor(typeof(LayerSelectPatch)).Patch();
             harmony.CreateClassProcessor(typeof(DifficultySelectButtonPatch)).Patch();
             harmony.CreateClassProcessor(typeof(GearCheckEnablerPatch)).Patch();
-            harmony.CreateClassProcessor(typeof(GetMissionName)).Patch();
+            harmony.CreateClassProcessor(typeof(GetMissionNamePatch)).Patch();
 
 
             if (BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("billy.billionnemesis"))

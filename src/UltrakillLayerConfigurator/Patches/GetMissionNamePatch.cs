@@ -1,11 +1,9 @@
 using HarmonyLib;
 using UltrakillLayerConfigurator.Scripts;
 
-// In this namespace, and not in .Patches, so that typeof(GetMissionName) in LayerPlugin names this patch
-// and not the game's class of the same name in the global namespace
-namespace UltrakillLayerConfigurator;
-[HarmonyPatch(typeof(global::GetMissionName))]
-public class GetMissionName
+namespace UltrakillLayerConfigurator.Patches;
+[HarmonyPatch(typeof(GetMissionName))]
+public class GetMissionNamePatch
 {
     // The names that layers.json gives; other levels are left to the game
     [HarmonyPrefix]

@@ -69,8 +69,7 @@ public class CustomMainMenuManager : MonoBehaviour
         if (!Instance || FindObjectsOfType<CustomMainMenuManager>().Length == 0)
         {
             GameObject gm = new GameObject("CustomMainMenuManager");
-            var i = gm.AddComponent<CustomMainMenuManager>();
-            Instance = i;
+            Instance = gm.AddComponent<CustomMainMenuManager>();
         }
     }
     
@@ -457,13 +456,9 @@ public class CustomMainMenuManager : MonoBehaviour
             txt = txt.Replace("\n<color=#ff00af>(NEMESIS)</color>", "");
             main.GetComponent<TextMeshProUGUI>().text = txt;
             GameObject prelude = chapters.transform.Find("Prelude").gameObject;
-            var prel = prelude.GetComponent<ChapterSelectButton>();
             GameObject act1 = chapters.transform.Find("Act I").gameObject;
-            var a1 = act1.GetComponent<ChapterSelectButton>();
             GameObject act2 = chapters.transform.Find("Act II").gameObject;
-            var a2 = act2.GetComponent<ChapterSelectButton>();
             GameObject act3 = chapters.transform.Find("Act III").gameObject;
-            var a3 = act3.GetComponent<ChapterSelectButton>();
             
             var nem = AccessTools.TypeByName("BillionNemesis.ChangedInfo");
             if (nem != null)
@@ -477,45 +472,27 @@ public class CustomMainMenuManager : MonoBehaviour
                         GameObject actPrelude = Instantiate(prelude, chapterSelection.transform);
                         actPrelude.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text = "<color=#ff00af>[NEMESIS]</color> PRELUDE";
                         allButtons.Add(actPrelude.GetComponent<Button>());
-                        actPrelude = null;
                     }
                     if (packs.ToArray().Length > 1)
                     {
                         GameObject actOne = Instantiate(act1, chapterSelection.transform);
                         actOne.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text = "<color=#ff00af>[NEMESIS]</color> ACT I";
                         allButtons.Add(actOne.GetComponent<Button>());
-                        actOne = null;
                     }
                     if (packs.ToArray().Length > 4)
                     {
                         GameObject actTwo = Instantiate(act2, chapterSelection.transform);
                         actTwo.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text = "<color=#ff00af>[NEMESIS]</color> ACT II";
                         allButtons.Add(actTwo.GetComponent<Button>());
-                        actTwo = null;
                     }
                     if (packs.ToArray().Length > 7)
                     {
                         GameObject actThree = Instantiate(act3, chapterSelection.transform);
                         actThree.transform.GetChild(0).GetComponent<TextMeshProUGUI>().text = "<color=#ff00af>[NEMESIS]</color> ACT III";
                         allButtons.Add(actThree.GetComponent<Button>());
-                        actThree = null;
                     }
                 }
-
-                field = null;
-                val = null;
-                packs = null;
             }
-            main = null;
-            prelude = null;
-            prel = null;
-            act1 = null;
-            a1 = null;
-            act2 = null;
-            a2 = null;
-            act3 = null;
-            a3 = null;
-            nem = null;
         }
         
         LayerPlugin.Log.LogDebug("LOAD ALL CHAPTERS");
@@ -539,8 +516,6 @@ public class CustomMainMenuManager : MonoBehaviour
                 ct.previous = prev;
             }
             prev = ct;
-            parent = null;
-            ct = null;
         }
         Destroy(parentTemplate);
 

@@ -87,7 +87,7 @@ namespace UltrakillLayerConfigurator.Data
             go.name = "Category (" + category.ToLower() + ")";
             go.transform.localScale = new Vector3(1f, 1f, 1f);
 
-            float height = 55f * ((float)buttons.Count / 2f) - 25f;
+            float height = 55f * (buttons.Count / 2f) - 25f;
 
             Transform Name = go.transform.Find("Category Title");
             if (Name == null)

@@ -41,11 +41,6 @@ public class ChapterSelectButtonPatch
 
         if (LayerPlugin.IsBillionNemesisInstalled)
         {
-            Type type = AccessTools.TypeByName("BillionNemesis.NemesisThorn");
-            if (type != null)
-            {
-                FieldInfo field = AccessTools.Field(type, "Instance");
-            }
             // For ThornClient/BillionNemesis nemesis chapter
             if (PluginType != null)
             {

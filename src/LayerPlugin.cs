@@ -16,7 +16,7 @@ using UnityEngine.UI;
 
 namespace UltrakillLayerConfigurator
 {
-    [BepInPlugin("net.modder.ultrakill.LayerConfigurator", "Menu Cleaner", "1.2.2")]
+    [BepInPlugin(ModPath, "Menu Cleaner", "1.2.2")]
     [BepInDependency("billy.billionnemesis", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("com.github.end-4.thornClient", BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency("net.modder.ultrakill.GOOPYlib")]

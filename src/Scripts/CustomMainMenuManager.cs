@@ -354,10 +354,10 @@ public class CustomMainMenuManager : MonoBehaviour
                                         }
                                         else
                                         {
-                                            int level1 = mission.LevelNumber;
-                                            if (level1 is 100 or 666)
+                                            int iconLevel = mission.LevelNumber;
+                                            if (iconLevel is 100 or 666)
                                             {
-                                                level1 += level.levelNumberInLayer - 1;
+                                                iconLevel += level.levelNumberInLayer - 1;
                                                 level.challengeIcon.gameObject.SetActive(false);
                                                 level.challengeIcon = null;
                                                 var rank = level.transform.Find("Stats").Find("Rank").GetComponent<RectTransform>();
@@ -368,7 +368,7 @@ public class CustomMainMenuManager : MonoBehaviour
                                                 rank.offsetMax = new Vector2(30, 70);
                                             }
                                             
-                                            level.transform.Find("Image").GetComponent<Image>().sprite = PanelIconCache.GetValueOrDefault(level1);
+                                            level.transform.Find("Image").GetComponent<Image>().sprite = PanelIconCache.GetValueOrDefault(iconLevel);
                                         }
                                         
                                         level.leaderboardPanel.GetComponent<LevelSelectLeaderboard>().layerLevelNumber = mission.LeaderboardLevel;
@@ -605,11 +605,11 @@ public class CustomMainMenuManager : MonoBehaviour
                             if (PluginType != null)
                             {
                                 FieldInfo CurrentInstance = AccessTools.Field(PluginType, "Instance");
-                                var Instance = CurrentInstance?.GetValue(null);
-                                if (Instance != null)
+                                var instance = CurrentInstance?.GetValue(null);
+                                if (instance != null)
                                 {
                                     FieldInfo IsEnabled = AccessTools.Field(ConfigurableType, "_isEnabled");
-                                    IsEnabled?.SetValue(Instance, true);
+                                    IsEnabled?.SetValue(instance, true);
                                 }
                             }
                                 
